@@ -48,7 +48,7 @@ public class BlockEntityAnimationUtil(ICoreAPI api)
     public MeshData InitializeAnimator(string cacheDictKey, Shape shape, object texSource, Vec3f rotation)
     {
         animator = new Animator(shape, activeAnimationsByAnimCode);
-        if (api.Side == EnumAppSide.Client) renderer = new AnimatorRenderer { Rotation = rotation };
+        if (api.Side == EnumAppSide.Client) renderer = new AnimatorRenderer();
         return new MeshData(shape.Elements.SelectMany(e => MeshData.Box(e.From.Select(c => c / 16).ToArray(), e.To.Select(c => c / 16).ToArray()).xyz).ToArray());
     }
 
@@ -65,5 +65,4 @@ public class Animator(Shape shape, Dictionary<string, AnimationMetaData> active)
 public class AnimatorRenderer
 {
     public bool ShouldRender;
-    public Vec3f Rotation;
 }
