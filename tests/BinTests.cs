@@ -37,14 +37,14 @@ public class BinTests
     private ItemStack Stack(int size = 4) => new(Block("openbin"), size);
     private static float Degrees(float rad) => MathF.Round(rad * GameMath.RAD2DEG, 3);
 
-    private EntityItem Throw(BlockPos pos, ItemStack? stack, bool impact = true)
+    private EntityItem Throw(BlockPos pos, ItemStack stack, bool impact = true)
     {
         var item = Server.SpawnEntity(new EntityItem { Itemstack = stack });
         game.Collide(item, pos, impact);
         return item;
     }
 
-    private string? Pose() =>
+    private string Pose() =>
         Block("wallbin-up").GetHeldTpIdleAnimation(new ItemSlot { Itemstack = new ItemStack(Block("wallbin-up")) }, player.Entity, EnumHand.Left);
 
     [Fact]
@@ -138,7 +138,7 @@ public class BinTests
     [Fact]
     public void HintsFollowTheLid()
     {
-        string?[] Hints(BlockPos pos) => Client.GetBlock(pos).GetPlacedBlockInteractionHelp(Client, OnTop(pos), player).Select(h => h.ActionLangCode).ToArray();
+        string[] Hints(BlockPos pos) => Client.GetBlock(pos).GetPlacedBlockInteractionHelp(Client, OnTop(pos), player).Select(h => h.ActionLangCode).ToArray();
         Assert.Equal(["trashbinned:blockhelp-open"], Hints(Lidded));
         game.Interact(player, OnTop(Lidded));
         Assert.Equal(["trashbinned:blockhelp-close", "trashbinned:blockhelp-throwaway"], Hints(Lidded));
