@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;
@@ -86,7 +85,6 @@ public sealed class BlockEntityTrashbin : BlockEntity, IRotatable, IInteractable
         tree.SetBool("isOpen", IsOpen);
     }
 
-    [SuppressMessage("Correctness", "CS0162:Erreichbarer Code wurde entdeckt", Justification = "<Ausstehend>")]
     public bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ref EnumHandling handling)
     {
         if (!IsNormalTrashbin())
