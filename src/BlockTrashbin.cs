@@ -30,9 +30,9 @@ public sealed class BlockTrashbin : Block
         if (placed && world != null && byPlayer != null && blockSel != null && world.BlockAccessor.GetBlockEntity(blockSel.Position) is BlockEntityTrashbin trashbin)
         {
             // Turn the bin towards the placing player, snapped to 22.5 degree steps.
-            BlockPos placedPos = (blockSel.DidOffset == true) ? blockSel.Position.AddCopy(blockSel.Face.Opposite) : blockSel.Position;
-            double dx = byPlayer.Entity.Pos.X - (placedPos.X + blockSel.HitPosition.X);
-            double dz = byPlayer.Entity.Pos.Z - (placedPos.Z + blockSel.HitPosition.Z);
+            BlockPos onBlockPos = blockSel.DidOffset ? blockSel.Position.AddCopy(blockSel.Face.Opposite) : blockSel.Position;
+            double dx = byPlayer.Entity.Pos.X - (onBlockPos.X + blockSel.HitPosition.X);
+            double dz = byPlayer.Entity.Pos.Z - (onBlockPos.Z + blockSel.HitPosition.Z);
             // Atan2(dx, dz) gives the yaw toward the player, 0 when the player stands on +Z. Steps
             // are PI/8: an angle of 0.5 rad gives 0.5/0.3927 ≈ 1.27, rounded to 1, so 0.3927 rad.
             float angle = (float)Math.Atan2(dx, dz);
