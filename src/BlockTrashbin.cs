@@ -82,30 +82,25 @@ public sealed class BlockTrashbin : Block
 
         bool isOpen = world != null && selection != null && world.BlockAccessor.GetBlockEntity(selection.Position) is BlockEntityTrashbin trashbin && trashbin.IsOpen;
 
-        WorldInteraction[] extra = new WorldInteraction[]
+        int addedCount = isOpen ? 2 : 1;
+        var lidHelp = new WorldInteraction[baseHelp.Length + addedCount];
+        if (baseHelp.Length > 0) Array.Copy(baseHelp, lidHelp, baseHelp.Length);
+
+        lidHelp[baseHelp.Length] = new WorldInteraction
         {
-            new WorldInteraction
-            {
-                ActionLangCode = isOpen ? "trashbinned:blockhelp-close" : "trashbinned:blockhelp-open",
-                MouseButton = EnumMouseButton.Right
-            }
+            ActionLangCode = isOpen ? "trashbinned:blockhelp-close" : "trashbinned:blockhelp-open",
+            MouseButton = EnumMouseButton.Right
         };
-
-        int help2ICount = isOpen ? 2 : 1;
-        var help2 = new WorldInteraction[baseHelp.Length + help2ICount];
-        if (baseHelp.Length > 0) Array.Copy(baseHelp, help2, baseHelp.Length);
-
-        help2[baseHelp.Length] = extra[0];
         if (isOpen)
         {
-            help2[baseHelp.Length + 1] = new WorldInteraction
+            lidHelp[baseHelp.Length + 1] = new WorldInteraction
             {
                 ActionLangCode = "trashbinned:blockhelp-throwaway",
                 MouseButton = EnumMouseButton.None
             };
         }
 
-        return help2;
+        return lidHelp;
     }
 
     public override void OnJsonTesselation(ref MeshData sourceMesh, ref int[] lightRgbsByCorner, BlockPos pos, Block[] chunkExtBlocks, int extIndex3d)
