@@ -183,7 +183,7 @@ public sealed class BlockTrashbin : Block
             // Small random sideways drift with a fixed upward push makes debris pop up out of the
             // bin's centre.
             float vx = (float)(world.Rand.NextDouble() - 0.5) * 0.01f;
-            float vy = (float)0.16f;
+            float vy = 0.16f;
             float vz = (float)(world.Rand.NextDouble() - 0.5) * 0.01f;
             Vec3f motion = new Vec3f(vx, vy, vz);
             world.SpawnCubeParticles(spawnPos, stack, 0.25f, 18, 0.35f, null, motion);
